@@ -1109,4 +1109,198 @@ public class GeneratorResult
 		return string.Format("{0} [{1}]", memberText, memberAttributes);
 	}
 }
+
+public interface IXmlDocumentSerializable
+{
+	void WriteXml(XmlElement element);
+	void ReadXml(XmlElement element);
+}
+
+public interface IMechanismContainer
+{
+	List<Mechanism> Mechanisms {
+		get;
+	}
+	void RemoveMechanism(Mechanism mechanism);
+	void RenameMechanism(Mechanism mechanism, string newName);
+}
+
+public static class XmlTransformer
+{
+	public static void AddElement(XmlElement parent, string name, IXmlDocumentSerializable value)
+	{
+		XmlElement child;
+		child = parent.OwnerDocument.CreateElement(name);
+		parent.AppendChild(child);
+		value.WriteXml(child);
+	}
+	/// <summary>
+	/// The root element is named after the value's class; the comment goes above it.
+	/// </summary>
+	public static void SaveObject(string path, IXmlDocumentSerializable value, string comment)
+	{
+		XmlDocument document;
+		XmlElement root;
+		document = new XmlDocument();
+		document.AppendChild(document.CreateComment(comment));
+		root = document.CreateElement(value.GetType().Name);
+		document.AppendChild(root);
+		value.WriteXml(root);
+		document.Save(path);
+	}
+	public static void LoadObject(string path, IXmlDocumentSerializable value)
+	{
+		XmlDocument document;
+		document = new XmlDocument();
+		document.Load(path);
+		value.ReadXml(document.DocumentElement);
+	}
+	public static void LoadXml(string xml, IXmlDocumentSerializable value)
+	{
+		XmlDocument document;
+		document = new XmlDocument();
+		document.LoadXml(xml);
+		value.ReadXml(document.DocumentElement);
+	}
+}
+
+public class FrequencyTable<T>
+{
+	private Dictionary<T, int> frequencies = new Dictionary<T, int>();
+	private List<T> pickItems = new List<T>();
+	private List<int> pickTotals = new List<int>();
+	private bool isUpdating;
+	public int Count {
+		get {
+			return frequencies.Count;
+		}
+	}
+	public void Add(T item, int frequency)
+	{
+		if (frequencies.ContainsKey(item))
+		{
+			frequencies[item] = frequencies[item] + frequency;
+		}
+		else
+		{
+			frequencies.Add(item, frequency);
+		}
+		Rebuild();
+	}
+	public void IncrementFrequency(T item)
+	{
+		Add(item, 1);
+	}
+	public void Clear()
+	{
+		frequencies.Clear();
+		Rebuild();
+	}
+	/// <summary>
+	/// Changes made until EndUpdate do not rebuild the running totals that Pick reads.
+	/// </summary>
+	public void BeginUpdate()
+	{
+		isUpdating = true;
+	}
+	public void EndUpdate()
+	{
+		isUpdating = false;
+		Rebuild();
+	}
+	public T Pick(Random random)
+	{
+		int target;
+		int index;
+		target = random.Next(0, pickTotals[pickTotals.Count - 1]);
+		// The first running total above target marks the item, so each item's chance is its share
+		// of the whole.
+		index = pickTotals.BinarySearch(target + 1);
+		if (index < 0)
+		{
+			index = ~index;
+		}
+		return pickItems[index];
+	}
+	private void Rebuild()
+	{
+		if (isUpdating)
+		{
+			return;
+		}
+		int total;
+		total = 0;
+		pickItems.Clear();
+		pickTotals.Clear();
+		foreach (KeyValuePair<T, int> pair in frequencies)
+		{
+			total = total + pair.Value;
+			pickItems.Add(pair.Key);
+			pickTotals.Add(total);
+		}
+	}
+}
+
+public static class Strings
+{
+	/// <summary>
+	/// Like Substring, but cut at the end of the text; empty when start is at or past the end.
+	/// </summary>
+	public static string SafeSubstring(string text, int start, int length)
+	{
+		if (start >= text.Length)
+		{
+			return string.Empty;
+		}
+		return text.Substring(start, Math.Min(length, text.Length - start));
+	}
+	public static string Capitalize(string text)
+	{
+		if (text.Length == 0)
+		{
+			return text;
+		}
+		return char.ToUpper(text[0]) + text.Substring(1);
+	}
+	/// <summary>
+	/// Splits text at either separator, but not inside brackets, parentheses or braces. Empty text
+	/// gives one empty piece.
+	/// </summary>
+	public static List<string> ContextSensitiveSplit(string text, char separator, char secondSeparator, bool trimPieces, bool keepBracketsWhole)
+	{
+		List<string> output;
+		StringBuilder piece;
+		int depth;
+		output = new List<string>();
+		piece = new StringBuilder();
+		depth = 0;
+		foreach (char c in text)
+		{
+			if (keepBracketsWhole && (c == '(' || c == '[' || c == '{'))
+			{
+				depth++;
+			}
+			else if (keepBracketsWhole && (c == ')' || c == ']' || c == '}'))
+			{
+				depth--;
+			}
+			else if (depth == 0 && (c == separator || c == secondSeparator))
+			{
+				output.Add(piece.ToString());
+				piece.Clear();
+				continue;
+			}
+			piece.Append(c);
+		}
+		output.Add(piece.ToString());
+		if (trimPieces)
+		{
+			for (int i = 0; i < output.Count; i++)
+			{
+				output[i] = output[i].Trim();
+			}
+		}
+		return output;
+	}
+}
 }
