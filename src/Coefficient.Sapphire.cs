@@ -754,7 +754,7 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 		{
 			element.SetAttribute("DefaultMechanism", memberDefaultMechanism.Name);
 		}
-		memberDefinitions.WriteXml(element);
+		XmlTransformer.AddElement(element, "Definitions", memberDefinitions);
 		foreach (var kvp in memberMechanisms)
 		{
 			XmlTransformer.AddElement(element, kvp.Value.GetType().Name, kvp.Value);
