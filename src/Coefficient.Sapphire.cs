@@ -705,9 +705,7 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 		}
 		GeneratorResult output;
 		output = new GeneratorResult();
-		// The default mechanism gets null arguments, so a mechanism that reads arguments.Length,
-		// such as MarkovChain or Randomizer, throws when it is called directly.
-		output.Text = memberDefaultMechanism.Generate(output.Attributes, random, null);
+		output.Text = memberDefaultMechanism.Generate(output.Attributes, random);
 		return output;
 	}
 	public GeneratorResult Generate(string mechanismName)
@@ -724,7 +722,7 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 		Mechanism target;
 		output = new GeneratorResult();
 		target = memberMechanisms[mechanismName];
-		output.Text = target.Generate(output.Attributes, random, null);
+		output.Text = target.Generate(output.Attributes, random);
 		return output;
 	}
 	public void Save(string path)
