@@ -230,7 +230,7 @@ public class MarkovChain : Mechanism
 					entry.BeginUpdate();
 					chainData.Add(value, entry);
 				}
-				i++;
+				i += chainLength;
 			}
 		}
 		foreach (KeyValuePair<string, FrequencyTable<string>> pair in chainData)
