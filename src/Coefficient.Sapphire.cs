@@ -70,14 +70,10 @@ public abstract class Mechanism : IXmlDocumentSerializable
 	}
 	public virtual void WriteXml(XmlElement element)
 	{
-		XmlDocument ownerDocument;
-		ownerDocument = element.OwnerDocument;
 		element.SetAttribute("Name", this.memberName);
 	}
 	public virtual void ReadXml(XmlElement element)
 	{
-		XmlDocument ownerDocument;
-		ownerDocument = element.OwnerDocument;
 		this.memberName = element.GetAttribute("Name");
 	}
 }
@@ -105,8 +101,6 @@ public class MechanismSet : Mechanism, IMechanismContainer
 		XmlNode child;
 		Dictionary<string, Type> mechanismTypes;
 		base.ReadXml(element);
-		XmlDocument ownerDocument;
-		ownerDocument = element.OwnerDocument;
 		// Generator must be set before ReadXml, because the known mechanism types come from it.
 		mechanismTypes = this.Generator.MechanismTypes;
 		child = element.FirstChild;
@@ -746,8 +740,6 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 	#region IXmlDocumentSerializable
 	public virtual void WriteXml(XmlElement element)
 	{
-		XmlDocument ownerDocument;
-		ownerDocument = element.OwnerDocument;
 		if (memberDefaultMechanism != null)
 		{
 			element.SetAttribute("DefaultMechanism", memberDefaultMechanism.Name);
@@ -762,8 +754,6 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 	{
 		XmlNode child;
 		string defaultMech;
-		XmlDocument ownerDocument;
-		ownerDocument = element.OwnerDocument;
 		defaultMech = null;
 		if (element.HasAttribute("DefaultMechanism"))
 		{
