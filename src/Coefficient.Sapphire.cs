@@ -108,8 +108,8 @@ public class MechanismSet : Mechanism, IMechanismContainer
 		{
 			if (child.NodeType == XmlNodeType.Element)
 			{
-				XmlElement child2;
-				child2 = (XmlElement)child;
+				XmlElement childElement;
+				childElement = (XmlElement)child;
 				// Child elements are matched by type name, so an element whose name is not a known
 				// Mechanism type is skipped without notice.
 				if (mechanismTypes.ContainsKey(child.Name))
@@ -120,7 +120,7 @@ public class MechanismSet : Mechanism, IMechanismContainer
 					mechanism = (Mechanism)Activator.CreateInstance(mechanismType);
 					mechanism.IsImported = false;
 					mechanism.Generator = this.Generator;
-					mechanism.ReadXml(child2);
+					mechanism.ReadXml(childElement);
 					memberMechanisms.Add(mechanism);
 				}
 			}
@@ -764,14 +764,14 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 		{
 			if (child.NodeType == XmlNodeType.Element)
 			{
-				XmlElement child2;
-				child2 = (XmlElement)child;
+				XmlElement childElement;
+				childElement = (XmlElement)child;
 				switch (child.Name)
 				{
 				case "Definitions":
 					DefinitionSet defSet;
 					defSet = new DefinitionSet();
-					defSet.ReadXml(child2);
+					defSet.ReadXml(childElement);
 					memberDefinitions = defSet;
 					break;
 				default:
@@ -783,7 +783,7 @@ public class Generator : IXmlDocumentSerializable, IMechanismContainer
 						mechanism = (Mechanism)Activator.CreateInstance(mechanismType);
 						mechanism.IsImported = false;
 						mechanism.Generator = this;
-						mechanism.ReadXml(child2);
+						mechanism.ReadXml(childElement);
 						this.AddMechanism(mechanism);
 					}
 					break;
