@@ -198,20 +198,20 @@ public class MarkovChain : Mechanism
 			// "na". An item no longer than StepSize adds nothing.
 			while (i < name.Length - chainLength)
 			{
-				string value;
-				value = name.Substring(i, chainLength);
-				string end;
+				string key;
+				key = name.Substring(i, chainLength);
+				string follower;
 				// Near the end of a word the follower may be shorter than chainLength.
-				end = Strings.SafeSubstring(name, i + chainLength, chainLength);
+				follower = Strings.SafeSubstring(name, i + chainLength, chainLength);
 				// Only the first chunk of each item becomes a possible start, so every generated
 				// word begins the way some item began.
 				if (i == 0)
 				{
-					startData.IncrementFrequency(value);
+					startData.IncrementFrequency(key);
 				}
-				if (chainData.ContainsKey(value))
+				if (chainData.ContainsKey(key))
 				{
-					chainData[value].IncrementFrequency(end);
+					chainData[key].IncrementFrequency(follower);
 				}
 				else
 				{
@@ -220,9 +220,9 @@ public class MarkovChain : Mechanism
 					// A new key starts at frequency 1 for its first follower; BeginUpdate is
 					// called after that first Add, and every table is closed with EndUpdate after
 					// the loop.
-					entry.Add(end, 1);
+					entry.Add(follower, 1);
 					entry.BeginUpdate();
-					chainData.Add(value, entry);
+					chainData.Add(key, entry);
 				}
 				i += chainLength;
 			}
