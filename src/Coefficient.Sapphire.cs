@@ -847,12 +847,12 @@ public class DefinitionSet : IXmlDocumentSerializable
 	public DefinitionSet()
 	{
 	}
-	public string this[string value]
+	public string this[string name]
 	{
 		get {
-			if (definitions.ContainsKey(value))
+			if (definitions.ContainsKey(name))
 			{
-				return definitions[value];
+				return definitions[name];
 			}
 			// A missing name returns null instead of throwing.
 			return null;
