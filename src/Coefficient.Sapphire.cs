@@ -581,7 +581,7 @@ public class StaticList : Mechanism
 				if (item is XmlElement)
 				{
 					XmlElement child;
-					child = ((XmlElement)item);
+					child = (XmlElement)item;
 					string text;
 					AttributeSet attributes;
 					text = child.GetAttribute("Name");
